@@ -10,7 +10,6 @@ using EntityServices.ViewModels;
 using IdeaBlade.Persistence;
 using RT2_5.Models;
 using RT2_5.Models.Api2Cart_v1_1;
-using RT2_5.Models.Interfaces;
 using RT2_5.Models.RpcClasses;
 using RT2_5.Models.Unmapped;
 using RT_WebModule.ViewModels;
@@ -967,7 +966,7 @@ namespace RT_WebModule
                     _qtySyncStart = Stopwatch.StartNew();
                     Dictionary<long, List<a2cQtyAdjustAmount>> groupedResult = adjustAmounts.GroupBy(g => g.ProductId)
                         .ToDictionary(x => x.Key, y => y.ToList());
-                    a2cRpcResult result = WebQtyPushRPC.PushQty(Instance.PersistenceManager, groupedResult);
+                    Instance.PersistenceManager.InvokeServerMethodAsync(new ServerRpcPersistenceDelegate(WebQtyPushRPC.PushQty), webGuid, groupedResult);
                 }
             }
         }
