@@ -1,8 +1,9 @@
-using RT2_5.Models.Unmapped;
 using EntityServices;
+using RT2_5.Models.Unmapped;
 using System;
 using System.Configuration;
 using System.Globalization;
+using System.Linq;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Windows.Forms;
@@ -27,14 +28,11 @@ namespace RT_WebModule
             Controls.Add(_statsList);
             Controls.Add(_statsLabel);
             GlobalPM session = GlobalPM.Instance;
-            if (session.UseNonEnglishLang)
+            RT2_5.Models.Unmapped.Form pack = session.UseNonEnglishLang ? session.GetLanguagePackForForm(CultureInfo.CurrentUICulture, Name, LoggingService.Instance) : null;
+            foreach (FormLabel label in pack?.Labels ?? Enumerable.Empty<FormLabel>())
             {
-                RT2_5.Models.Unmapped.Form pack = session.GetLanguagePackForForm(CultureInfo.CurrentUICulture, Name, LoggingService.Instance);
-                foreach (FormLabel label in pack?.Labels ?? new System.Collections.Generic.List<FormLabel>())
-                {
-                    if (label.Name == Name) Text = label.Text;
-                    foreach (Control control in Controls.Find(label.Name, true)) control.Text = label.Text;
-                }
+                if (label.Name == Name) Text = label.Text;
+                foreach (Control control in Controls.Find(label.Name, true)) control.Text = label.Text;
             }
             _statsList.DataSource = session.GetApiStats();
             _syncTimer.Interval = int.Parse(ConfigurationManager.AppSettings["SyncSeconds"]) * 1000;

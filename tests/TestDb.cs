@@ -1,5 +1,4 @@
 using Npgsql;
-using RT_WebModule;
 using System;
 using System.Configuration;
 using System.Diagnostics;

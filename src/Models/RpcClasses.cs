@@ -1,11 +1,11 @@
 using EntityServices.Api2Cart_v1_1;
 using IdeaBlade.Persistence;
+using Newtonsoft.Json.Linq;
 using RT2_5.Models.Api2Cart_v1_1;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using Newtonsoft.Json.Linq;
 
 namespace RT2_5.Models.Api2Cart_v1_1
 {
@@ -83,7 +83,8 @@ namespace RT2_5.Models.RpcClasses
         public static object CreatePushRequestRPC(PersistenceManager pm, params object[] args)
         {
             a2cRpcResult result = new a2cRpcResult();
-            foreach (a2cQtyAdjustAmount amount in (List<a2cQtyAdjustAmount>)args[0])
+            List<a2cQtyAdjustAmount> amounts = (List<a2cQtyAdjustAmount>)args[0];
+            foreach (a2cQtyAdjustAmount amount in amounts)
             {
                 pm.AddEntity(new A2Cv1_1_PushRequests
                 {
@@ -95,7 +96,7 @@ namespace RT2_5.Models.RpcClasses
                 });
             }
             pm.SaveChanges();
-            result.EntitiesCreated = ((List<a2cQtyAdjustAmount>)args[0]).Count;
+            result.EntitiesCreated = amounts.Count;
             result.IsContinue = true;
             return result;
         }
