@@ -709,7 +709,7 @@ namespace RT_WebModule
                 LoggingService.Instance.LogException(ex, Instance.ExCoreInfo, true);
                 if (IsConnectionException(ex) && attemptCount > 0)
                 {
-                    SaveChanges(attemptCount - 1);
+                    sr = SaveChanges(attemptCount - 1);
                 }
             }
             return sr;

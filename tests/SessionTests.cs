@@ -71,6 +71,11 @@ namespace RT_WebModule.Tests
             session.InvGroup.DisplayName = "Renamed";
             Assert.Equal(SaveOperation.Normal, session.SaveEntitiesSafely(LoggingService.Instance, "TRACE").SaveResult.SaveOperation);
             Assert.Equal("Renamed", TestDb.Sql("SELECT DisplayName FROM InvGroup WHERE InvGroupId = 1"));
+            // A save that fails on a connection error answers with its retry's result.
+            TestDb.FailNextUpdate("InvGroup");
+            session.InvGroup.DisplayName = "Retried";
+            Assert.Equal(SaveOperation.Normal, session.SaveEntitiesSafely(LoggingService.Instance, "TRACE").SaveResult.SaveOperation);
+            Assert.Equal("Retried", TestDb.Sql("SELECT DisplayName FROM InvGroup WHERE InvGroupId = 1"));
         }
 
         [Fact]

@@ -15,7 +15,8 @@ namespace RT_WebModule.Tests
     /// </summary>
     internal static class TestDb
     {
-        private const string Seed = @"TRUNCATE CompanyInfo, CompanySettings, InvGroup, Workstation, Employee, Permission, EmployeePermission,
+        private const string Seed = @"DROP FUNCTION IF EXISTS fail_once() CASCADE;
+            TRUNCATE CompanyInfo, CompanySettings, InvGroup, Workstation, Employee, Permission, EmployeePermission,
                 InvStoreQty, A2Cv1_1_CartCreds, A2Cv1_1_PushRequests, A2Cv1_1_Orders RESTART IDENTITY CASCADE;
             INSERT INTO CompanyInfo VALUES (7, 'Test Company', 4);
             INSERT INTO CompanySettings (CompanyCode) VALUES (7);
@@ -43,6 +44,17 @@ namespace RT_WebModule.Tests
                 conn.Open();
                 return cmd.ExecuteScalar();
             }
+        }
+
+        /// <summary>
+        /// The next update of the table fails once with a connection error's message, as a dropped request would.
+        /// </summary>
+        internal static void FailNextUpdate(string table)
+        {
+            Sql($@"DROP SEQUENCE IF EXISTS fail_count; CREATE SEQUENCE fail_count;
+                CREATE FUNCTION fail_once() RETURNS trigger AS $$ BEGIN
+                    IF nextval('fail_count') = 1 THEN RAISE EXCEPTION 'The request was aborted'; END IF; RETURN NEW; END $$ LANGUAGE plpgsql;
+                CREATE TRIGGER fail_once BEFORE UPDATE ON {table} FOR EACH ROW EXECUTE FUNCTION fail_once();");
         }
 
         internal static void PumpUntil(Func<bool> done)
