@@ -856,7 +856,7 @@ namespace RT_WebModule
             // running push is not restarted.
             if (_webPushGuids.Count == 0)
             {
-                if (_webPushRequests == null) _webPushRequests = new List<a2cPushRequestData>();
+                _webPushRequests = new List<a2cPushRequestData>();
                 if (_qtySyncData == null) _qtySyncData = new List<WebQtySyncDataViewModel>();
                 using (A2Cv1_1_PushRequestsService qService = new A2Cv1_1_PushRequestsService())
                 {
@@ -887,7 +887,8 @@ namespace RT_WebModule
                 {
                     // Only requests created at or after the newest one already queued are fetched,
                     // with the date clamped up to DateUtility.MinCompareDate. Because the bound is
-                    // inclusive, requests already in the queue can be fetched again.
+                    // inclusive, requests already in the queue or on the page in flight can be
+                    // fetched again, so those are left out.
                     DateTime? minDate = _webPushRequests.Max(m => m.MaxCreateDate);
                     if (minDate < DateUtility.MinCompareDate) minDate = DateUtility.MinCompareDate;
                     A2Cv1_1_PushRequestsSearchDTO sDto = new A2Cv1_1_PushRequestsSearchDTO()
@@ -898,7 +899,8 @@ namespace RT_WebModule
                         MinCreateDate = minDate
                     };
                     EntityList<RT2_5.Models.A2Cv1_1_PushRequests> pushRequests = qService.SearchBy(Instance.PersistenceManager, sDto, LoggingService.Instance, QueryStrategy.DataSourceThenCache, LoggingLevel);
-                    var grpRequests = pushRequests?.OrderBy(o => o.CreateDate)
+                    List<RT2_5.Models.A2Cv1_1_PushRequests> queued = _webPushRequests.Concat(_webPushCurrentPage).SelectMany(s => s.PushRequests).ToList();
+                    var grpRequests = pushRequests?.Except(queued).OrderBy(o => o.CreateDate)
                         .GroupBy(g => new { g.ProductId, g.InvGroupId, g.SetQtyNotNull }).ToList();
                     foreach (var grp in grpRequests)
                     {

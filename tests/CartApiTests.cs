@@ -124,16 +124,33 @@ namespace RT_WebModule.Tests
         }
 
         [Fact]
-        public void RequestsMergedWhileAPageIsInFlight_ArePushedOnce()
+        public void RequestsFetchedAgain_ArePushedOnce()
         {
             GlobalPM session = TestDb.LogIn();
-            _cart.Write(1, "Pending");
+            _cart.Write(11, "Pending");
             Queue(session, 1, 5);
             session.StartRpcCall_Quantity();
             Queue(session, 1, 2);
             session.StartRpcCall_Quantity();
             TestDb.PumpUntil(() => Unprocessed() == 0 && Stat(session, "Quantities To Sync") == "0");
             Assert.Equal(17, _cart.Quantity(1));
+            // A request still queued behind the page is not fetched and added again either.
+            for (int id = 1; id <= 11; id++) Queue(session, id, 1);
+            session.StartRpcCall_Quantity();
+            Queue(session, 11, 2);
+            session.StartRpcCall_Quantity();
+            TestDb.PumpUntil(() => Unprocessed() == 0 && Stat(session, "Quantities To Sync") == "0");
+            Assert.Equal(13, _cart.Quantity(11));
+            // Nor is the rest of a queue whose page failed to save when the next sync loads anew.
+            for (int id = 1; id <= 11; id++) Queue(session, id, 1);
+            session.StartRpcCall_Quantity();
+            TestDb.FailNextUpdate("A2Cv1_1_PushRequests");
+            session.LastQtySync = null;
+            TestDb.PumpUntil(() => session.LastQtySync != null);
+            session.LastQtySync = null;
+            session.StartRpcCall_Quantity();
+            TestDb.PumpUntil(() => session.LastQtySync != null);
+            Assert.Equal(14, _cart.Quantity(11));
         }
 
         [Fact]

@@ -43,10 +43,6 @@ namespace RT2_5.Models.Api2Cart_v1_1
             get { return PushRequests.Max(r => (DateTime?)r.CreateDate); }
         }
 
-        /// <summary>
-        /// The merge in StartRpcCall_Quantity can add a request again, so each request not yet
-        /// processed counts once.
-        /// </summary>
         public a2cQtyAdjustAmount GetAdjustRequest()
         {
             return new a2cQtyAdjustAmount
@@ -55,7 +51,7 @@ namespace RT2_5.Models.Api2Cart_v1_1
                 ProductId = ProductId,
                 InvGroupId = InvGroupId,
                 SetQty = SetQty,
-                AdjustQty = PushRequests.Distinct().Where(r => !r.IsProcessed).Sum(r => r.Qty)
+                AdjustQty = PushRequests.Sum(r => r.Qty)
             };
         }
     }
