@@ -355,9 +355,9 @@ namespace RT_WebModule
 
                 logger.LogInfo($"PreSave Check, Filtered Save List Count {filteredSaveList.Count}", loggingLevel);
 
-                SaveResult _SaveResult = Instance.PersistenceManager.SaveChanges(filteredSaveList);
+                SaveResult saveResult = Instance.PersistenceManager.SaveChanges(filteredSaveList);
                 logger.LogInfo($"PostSave Check, No Exception", loggingLevel);
-                srw.SaveResult = _SaveResult;
+                srw.SaveResult = saveResult;
                 logger.LogInfo($"PostSave Check, SRW Updated", loggingLevel);
             }
             catch (PersistenceManagerSaveException ex)
@@ -730,9 +730,9 @@ namespace RT_WebModule
             else
             {
                 // AssemblyVersion does NOT NECESSARILY equal Current Deployment version. (It used to be this way)
-                Assembly d = Assembly.GetExecutingAssembly();
+                Assembly assembly = Assembly.GetExecutingAssembly();
                 // Outside a ClickOnce deployment, the executing file's product version is used.
-                FileVersionInfo fileVersion = FileVersionInfo.GetVersionInfo(d.Location);
+                FileVersionInfo fileVersion = FileVersionInfo.GetVersionInfo(assembly.Location);
                 productVersion = fileVersion.ProductVersion;
             }
             return productVersion;
@@ -842,9 +842,9 @@ namespace RT_WebModule
             object result = Instance.PersistenceManager.InvokeServerMethod(new ServerRpcPersistenceDelegate(WebQtyPushRPC.CreatePushRequestRPC), pushValues);
             if (result != null)
             {
-                a2cRpcResult _results = (a2cRpcResult)result;
-                log += $"{Environment.NewLine}IsContinue: {_results.IsContinue}";
-                log += $"{Environment.NewLine}EntitiesCreated: {_results.EntitiesCreated}";
+                a2cRpcResult results = (a2cRpcResult)result;
+                log += $"{Environment.NewLine}IsContinue: {results.IsContinue}";
+                log += $"{Environment.NewLine}EntitiesCreated: {results.EntitiesCreated}";
             }
             LoggingService.Instance.LogTrace("GlobalPM", log, LoggingLevel);
         }
@@ -946,9 +946,9 @@ namespace RT_WebModule
             {
                 // This takes at most _webPushPageSize entries off the front of the queue. For
                 // example, 23 queued requests go out as pages of 10, 10 and 3.
-                int anTake = _webPushRequests.Count > _webPushPageSize ? _webPushPageSize : _webPushRequests.Count;
-                _webPushCurrentPage = _webPushRequests.Take(anTake).ToList();
-                _webPushRequests.RemoveRange(0, anTake);
+                int takeCount = _webPushRequests.Count > _webPushPageSize ? _webPushPageSize : _webPushRequests.Count;
+                _webPushCurrentPage = _webPushRequests.Take(takeCount).ToList();
+                _webPushRequests.RemoveRange(0, takeCount);
             }
             if (_webPushCurrentPage?.Count > 0)
             {
@@ -997,13 +997,13 @@ namespace RT_WebModule
                             {
                                 EntityList<Entity> entitiesForSave = new EntityList<Entity>();
 
-                                a2cRpcResult _Results = (a2cRpcResult)rpcResults;
-                                _apiCallsFromRPC += _Results.TotalApiCalls;
+                                a2cRpcResult results = (a2cRpcResult)rpcResults;
+                                _apiCallsFromRPC += results.TotalApiCalls;
 
-                                string log = _Results.Log;
-                                Exception ex = _Results.Exception;
+                                string log = results.Log;
+                                Exception ex = results.Exception;
 
-                                List<Guid> successList = _Results.SuccessItems;
+                                List<Guid> successList = results.SuccessItems;
                                 foreach (var item in successList)
                                 {
                                     // Success guids are matched against the current page only. A
@@ -1029,7 +1029,7 @@ namespace RT_WebModule
                                 }
                                 _qtySyncData.Add(new WebQtySyncDataViewModel()
                                 {
-                                    RecordCount = _Results.TotalApiCalls,
+                                    RecordCount = results.TotalApiCalls,
                                     SyncDuration = _qtySyncStart.Elapsed
                                 });
                                 // Only the latest 100 timing samples are kept. The oldest sample
@@ -1062,10 +1062,10 @@ namespace RT_WebModule
                             var rpcResults = e.Result;
                             if (rpcResults != null)
                             {
-                                a2cRpcResult _Results = (a2cRpcResult)rpcResults;
-                                _apiCallsFromRPC += _Results.TotalApiCalls;
-                                WebEntitiesCreated += _Results.EntitiesCreated;
-                                WebEntitiesUpdated += _Results.EntitiesUpdated;
+                                a2cRpcResult results = (a2cRpcResult)rpcResults;
+                                _apiCallsFromRPC += results.TotalApiCalls;
+                                WebEntitiesCreated += results.EntitiesCreated;
+                                WebEntitiesUpdated += results.EntitiesUpdated;
                             }
                         }
                         catch (Exception ex)
