@@ -1000,9 +1000,6 @@ namespace RT_WebModule
                                 a2cRpcResult results = (a2cRpcResult)rpcResults;
                                 _apiCallsFromRPC += results.TotalApiCalls;
 
-                                string log = results.Log;
-                                Exception ex = results.Exception;
-
                                 List<Guid> successList = results.SuccessItems;
                                 foreach (var item in successList)
                                 {
